@@ -9,6 +9,7 @@ public partial class CalendarDayView : UserControl
     public CalendarDayView()
     {
         InitializeComponent();
+        DayItems.ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(BuildDayCanvas);
     }
     private void Appointment_PointerPressed(object? sender, PointerPressedEventArgs e)
 {

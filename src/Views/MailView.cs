@@ -54,6 +54,19 @@ public partial class MailView : UserControl
             }
         }
     }
+    /// <summary>
+    /// Reaching the end of the list loads the next page.
+    /// </summary>
+    private async void ListView_ScrollChanged(object? sender, ScrollChangedEventArgs e)
+    {
+        if (e.Source is ScrollViewer scroll && DataContext is MailViewModel viewModel && !viewModel.IsLoading &&
+            e.ExtentDelta.Y == 0 && scroll.Offset.Y > 0 && scroll.Offset.Y + scroll.Viewport.Height >= scroll.Extent.Height - 1)
+        {
+            viewModel.IsLoading = true;
+            await viewModel.LoadMoreCommand();
+            viewModel.IsLoading = false;
+        }
+    }
     private async void ClearButton_Click(object sender, RoutedEventArgs e)
     {
         var window = TopLevel.GetTopLevel(this) as MainWindow;

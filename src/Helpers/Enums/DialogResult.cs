@@ -1,0 +1,9 @@
+namespace TorveBex.Helpers.Enums
+{
+    public enum DialogResult
+    {
+        None,
+        Ok,
+        Error
+    }
+}

@@ -1,0 +1,47 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using TLL;
+using TorveBex.Helpers.Enums;
+
+namespace TorveBex.Views
+{
+    public partial class ActivateWindow : Window
+    {
+        private readonly TLLInterface _tlli;
+
+        public DialogResult Result { get; set; }
+
+        public ActivateWindow()
+            : this(new TLLInterface(Helpers.TLLIntegrationHelper.InitChunk))
+        {
+        }
+
+        public ActivateWindow(TLLInterface tlli)
+        {
+            InitializeComponent();
+            _tlli = tlli;
+        }
+
+        private async void ActivateButton_Click(object? sender, RoutedEventArgs e)
+        {
+            string key = KeyBox.Text?.Trim() ?? "";
+            if (key.Length == 0)
+            {
+                await MessageBox.ShowAsync(this, "Please enter the licence key.", "Message", false, "OK");
+                return;
+            }
+            bool activated = _tlli.ActivateOnline(key, out string message);
+            Result = activated ? DialogResult.Ok : DialogResult.Error;
+            await MessageBox.ShowAsync(this, message, activated ? "Activated" : "Activation failed", false, "OK");
+            if (activated)
+            {
+                Close();
+            }
+        }
+
+        private void CancelButton_Click(object? sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
