@@ -226,9 +226,13 @@ namespace TorveBex
                     FolderInfo folder = pst.GetFolderById(node.EntryIdString);
 
                     // A folder reached only through checked descendants exports nothing of its
-                    // own. Note that this return also skips its children.
+                    // own, but its checked subfolders are still exported beneath its name.
                     if (!node.IsChecked)
                     {
+                        foreach (TreeNode childNode in node.Nodes.Where(IsNodeChecked))
+                        {
+                            await ExportEmailsFromFolder(childNode, pst, Path.Combine(filePath, SanitizeFolderName(node.Name, 100)), PstFilePath, viewModel, token);
+                        }
                         return;
                     }
                     if (token.IsCancellationRequested)

@@ -143,9 +143,9 @@ namespace TorveBex.Helpers
                     j++;
                 }
 
-                // A cluster that reaches the end of the list is left unsplit because j equals n
-                // here, and the last item is then forced to full width below.
-                if (j < n && j > clusterStart)
+                // The cluster runs from clusterStart to j - 1, also when it reaches the end of
+                // the list; a lone appointment makes a cluster of one at full width.
+                if (j > clusterStart)
                 {
                     // For a three-item cluster, widthStep is 1/3 and the offsets run 0, 1/3 and
                     // 2/3, placing the items side by side.
@@ -165,14 +165,6 @@ namespace TorveBex.Helpers
                 // outer loop scans it next.
                 i = j;
                 j++;
-            }
-
-            // Ensure the last appointment gets full width
-            if (sorted.Count > 0)
-            {
-                // On an empty list n is zero, so this guard is what prevents indexing at minus
-                // one.
-                sorted[n - 1].Width = 1.0;
             }
 
             return Task.FromResult(new ObservableCollection<AppointmentInfo>(sorted));

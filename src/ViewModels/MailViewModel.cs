@@ -209,9 +209,9 @@ namespace TorveBex.ViewModels
         public async Task ClearFiltersCommand(object sender)
         {
             FilterText = "";
-            FilterRead = false;
-            FilterUnread = false;
-            FilterHasAttachments = false;
+            IsReadChecked = false;
+            IsUnreadChecked = false;
+            IsHasAttachmentsChecked = false;
 
             await LoadMoreCommand();
         }
