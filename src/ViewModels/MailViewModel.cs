@@ -109,6 +109,10 @@ namespace TorveBex.ViewModels
         // Tracks the last rendered group label to avoid duplicate headers
         private string _currentGroupLabel = string.Empty;
 
+        // Each load takes a number. A load that a newer one has overtaken (the list was reset and
+        // loaded again meanwhile) stops and adds nothing, so overlapping loads never double the list.
+        private int _loadGeneration;
+
         public MailViewModel(IOSTDataService pstDataService, ISettingsService settingsService)
         {
             _pstDataService = pstDataService;
@@ -220,6 +224,7 @@ namespace TorveBex.ViewModels
         public async Task LoadMoreCommand()
         {
             if (SelectedNode is null || string.IsNullOrEmpty(SelectedNode.EntryIdString)) return;
+            int generation = ++_loadGeneration;
 
             // LoadIndex 0 means a fresh list, so the next message must start a new date header
             // even if its label matches the last one shown.
@@ -253,6 +258,7 @@ namespace TorveBex.ViewModels
                         {
                             if (batchMessages.Count >= 20) break;
                             var mapiMessage = await Task.Run(() => PST.ExtractMessage(message));
+                            if (generation != _loadGeneration) return;
                             if (FilterQuery(mapiMessage))
                             {
                                 batchMessages.Add(await MessageInfo.FromMapiMessageAsync(mapiMessage, message.EntryIdString, ColorMapper));
@@ -271,6 +277,7 @@ namespace TorveBex.ViewModels
                             // thread at background priority.
                             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                             {
+                                if (generation != _loadGeneration) return;
                                 foreach (var message in batchMessages)
                                     AddMessageWithGroupHeader(message);
                             }, Avalonia.Threading.DispatcherPriority.Background);
@@ -291,6 +298,7 @@ namespace TorveBex.ViewModels
                         foreach (var message in LoadedMessages)
                         {
                             var mapiMessage = await Task.Run(() => PST.ExtractMessage(message));
+                            if (generation != _loadGeneration) return;
                             batchMessages.Add(await MessageInfo.FromMapiMessageAsync(mapiMessage, message.EntryIdString, ColorMapper));
                         }
 
@@ -299,6 +307,7 @@ namespace TorveBex.ViewModels
                             SortBatchMessages(batchMessages);
                             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                             {
+                                if (generation != _loadGeneration) return;
                                 foreach (var message in batchMessages)
                                     AddMessageWithGroupHeader(message);
                             }, Avalonia.Threading.DispatcherPriority.Background);
@@ -306,6 +315,7 @@ namespace TorveBex.ViewModels
 
                         // This advances by the number requested, which matches the contents
                         // fetched from LoadIndex.
+                        if (generation != _loadGeneration) return;
                         LoadIndex += loadCount;
                     }
                 }
