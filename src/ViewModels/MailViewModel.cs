@@ -180,7 +180,7 @@ namespace TorveBex.ViewModels
         /// </summary>
         partial void OnIsReadCheckedChanged(bool value)
         {
-            if (IsUnreadChecked)
+            if (value && IsUnreadChecked)
             {
                 IsUnreadChecked = false;
             }
@@ -188,7 +188,7 @@ namespace TorveBex.ViewModels
 
         partial void OnIsUnreadCheckedChanged(bool value)
         {
-            if (IsReadChecked)
+            if (value && IsReadChecked)
             {
                 IsReadChecked = false;
             }
