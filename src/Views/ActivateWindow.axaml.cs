@@ -11,11 +11,6 @@ namespace TorveBex.Views
 
         public DialogResult Result { get; set; }
 
-        public ActivateWindow()
-            : this(new TLLInterface(Helpers.TLLIntegrationHelper.InitChunk))
-        {
-        }
-
         public ActivateWindow(TLLInterface tlli)
         {
             InitializeComponent();

@@ -13,11 +13,6 @@ namespace TorveBex.Views
 
         public DialogResult Result { get; set; }
 
-        public OfflineLicenseWindow()
-            : this(new TLLInterface(Helpers.TLLIntegrationHelper.InitChunk))
-        {
-        }
-
         public OfflineLicenseWindow(TLLInterface tlli)
         {
             InitializeComponent();
