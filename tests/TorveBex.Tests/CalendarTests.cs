@@ -52,6 +52,7 @@ namespace TorveBex.Tests
             Assert.Equal(new[] { 0, 5, 1, 0, 1, 0, 0 }, calendar.WeekDays.Select(d => d.Appointments.Count));
             Assert.Equal("Team offsite", calendar.WeekDays[3].Events.Single().Subject);
             Assert.Equal(1.0, calendar.WeekDays[2].Appointments.Single().Width);
+            Assert.Equal("Room 2.01", calendar.WeekDays[4].Appointments.Single().Location);
         }
 
         [AvaloniaFact]
