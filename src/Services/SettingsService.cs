@@ -40,12 +40,14 @@ namespace TorveBex.Services
         }
 
         /// <summary>
-        /// A null path clears the setting.
+        /// A null path clears the setting; a relative one is kept as a full path, so that a start
+        /// from another folder still finds it.
         /// </summary>
         public async Task SaveLastOpenedFilePathAsync(string filePath)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!);
-            await File.WriteAllTextAsync(_settingsPath, JsonSerializer.Serialize(new { LastOpenedFilePath = filePath }));
+            string? fullPath = filePath == null ? null : Path.GetFullPath(filePath);
+            await File.WriteAllTextAsync(_settingsPath, JsonSerializer.Serialize(new { LastOpenedFilePath = fullPath }));
         }
     }
 }
