@@ -92,7 +92,7 @@ namespace TorveBex.ViewModels
                 week.Add(await BuildDay(monday.AddDays(i)));
             }
             // The lists are swapped in one step, so two updates that overlap never mix their days.
-            Day = await BuildDay(date);
+            Day = week[(date - monday).Days];
             WeekDays.Clear();
             week.ForEach(WeekDays.Add);
         }

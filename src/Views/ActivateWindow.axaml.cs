@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using TLL;
@@ -27,10 +28,18 @@ namespace TorveBex.Views
             }
             bool activated = _tlli.ActivateOnline(key, out string message);
             Result = activated ? DialogResult.Ok : DialogResult.Error;
-            await MessageBox.ShowAsync(this, message, activated ? "Activated" : "Activation failed", false, "OK");
+            await ShowAnswerAsync(this, activated, message);
+        }
+
+        /// <summary>
+        /// Shows the licence library's answer, and closes the window once it has activated.
+        /// </summary>
+        internal static async Task ShowAnswerAsync(Window window, bool activated, string message)
+        {
+            await MessageBox.ShowAsync(window, message, activated ? "Activated" : "Activation failed", false, "OK");
             if (activated)
             {
-                Close();
+                window.Close();
             }
         }
 

@@ -38,11 +38,7 @@ namespace TorveBex.Views
             }
             bool activated = _tlli.ActivateOffline(path, out string message);
             Result = activated ? DialogResult.Ok : DialogResult.Error;
-            await MessageBox.ShowAsync(this, message, activated ? "Activated" : "Activation failed", false, "OK");
-            if (activated)
-            {
-                Close();
-            }
+            await ActivateWindow.ShowAnswerAsync(this, activated, message);
         }
 
         private void CancelButton_Click(object? sender, RoutedEventArgs e)
