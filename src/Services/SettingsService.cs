@@ -13,7 +13,7 @@ namespace TorveBex.Services
         private readonly string _settingsPath;
 
         public SettingsService()
-            : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorveBex", "settings.json"))
+            : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "TorveBex", "settings.json"))
         {
         }
 
