@@ -98,9 +98,8 @@ namespace TorveBex
         }
         /// <summary>
         /// Runs a tree-based export under DestinationPath/NordeLix, picking the writer by
-        /// ExportFormat. Cancellation is logged and turns into Error. Other exceptions are not
-        /// caught here; because this is awaited from an async void handler, such an exception skips
-        /// the IsRunning reset and the Close.
+        /// ExportFormat. Cancellation is logged and turns into Error. Other exceptions are logged
+        /// too, where the log has been set up, so IsRunning is always reset and the window closes.
         /// </summary>
         private async Task ExportDataAsync(ExportProgressViewModel viewModel)
         {
@@ -153,6 +152,18 @@ namespace TorveBex
                     writer.WriteLine($"{DateTime.Now}:: [ Cancelled By User! ]");
                 }
                 Result = DialogResult.Error;
+            }
+            catch (Exception ex)
+            {
+                // An error before the log is set up, such as an unusable destination, has no log
+                // to go to.
+                if (LogFilePath != null)
+                {
+                    using (StreamWriter writer = new StreamWriter(LogFilePath, true))
+                    {
+                        writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                    }
+                }
             }
             viewModel.IsRunning = false;
             this.Close();
@@ -295,13 +306,13 @@ namespace TorveBex
                                     viewModel.EndDate != null &&
                                     viewModel.StartDate.Value.Date > viewModel.EndDate.Value.Date)
                                 {
-                                    _ = await MessageBox.ShowAsync(
+                                    _ = await Dispatcher.UIThread.InvokeAsync(() => MessageBox.ShowAsync(
                                         HostWindow!,
                                         "Please select valid dates, the start date must be smaller than the end date.",
                                         "Message",
                                         false,
                                         "OK"
-                                    );
+                                    ));
                                     return;
                                 }
                                 // Only the date part is compared, so both ends of the range are
@@ -792,7 +803,7 @@ namespace TorveBex
                         // Items that the loop never reached, such as those past the demo cap, are
                         // added to Skipped. With 57 items, 20 copied and 0 filtered out, the log
                         // shows Skipped = 37.
-                        skipped += srcFolder.ContentCount - (msgCount + skipped);
+                        skipped += srcFolder.ContentCount - (msgCount + skipped + failed);
                         using (StreamWriter writer = new StreamWriter(LogFilePath, true))
                         {
                             writer.WriteLine($"{DateTime.Now}:: Folder : {srcFolder.DisplayName.Replace(" (This computer only)", "")}, Items: Exported Successfuly = {msgCount}, Skipped = {skipped}, Failed = {failed}");
@@ -967,9 +978,9 @@ namespace TorveBex
                     }
                 }
 
-                // Only direct children are looked at, so a child that is unchecked but has checked
-                // descendants does not get a .sbd directory.
-                if (node.Nodes.Any(n => n.IsChecked))
+                // A child that is unchecked but has checked descendants also gets a .sbd directory,
+                // so the checked folders below it are reached.
+                if (node.Nodes.Any(IsNodeChecked))
                 {
                     string subFolder = SanitizeFolderName(node.Name, 100);
                     string subFolderPath = Path.Combine(parentFolder, $"{subFolder}.sbd");
@@ -1162,9 +1173,12 @@ namespace TorveBex
             }
             catch (Exception ex)
             {
-                using (StreamWriter writer = new StreamWriter(LogFilePath, true))
+                if (LogFilePath != null)
                 {
-                    writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                    using (StreamWriter writer = new StreamWriter(LogFilePath, true))
+                    {
+                        writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                    }
                 }
             }
 
@@ -1172,8 +1186,8 @@ namespace TorveBex
             this.Close();
         }
         /// <summary>
-        /// Writes every search-result message to a flat Search Result folder. The first error stops
-        /// the remaining messages, because the try is wrapped around the whole loop.
+        /// Writes every search-result message to a flat Search Result folder. A message that fails
+        /// is logged and counted, and the remaining messages are still written.
         /// </summary>
         public async Task ExportEmails(string nordeLixdir, ExportProgressViewModel viewModel, CancellationToken token)
         {
@@ -1196,9 +1210,9 @@ namespace TorveBex
                     viewModel.ProgressMaximum = viewModel.Messages.Count;
                 }, DispatcherPriority.Background);
 
-                try
+                foreach (var message in viewModel.Messages)
                 {
-                    foreach (var message in viewModel.Messages)
+                    try
                     {
                         token.ThrowIfCancellationRequested();
                         await ExportMessage(message, exportFolder, viewModel.ExportFormat, viewModel.NamingConvention, token);
@@ -1209,17 +1223,17 @@ namespace TorveBex
                             viewModel.ProgressValue++;
                         }, DispatcherPriority.Background);
                     }
-                }
-                catch (OperationCanceledException)
-                {
-                    throw;
-                }
-                catch (Exception ex)
-                {
-                    failed++;
-                    using (StreamWriter writer = new StreamWriter(LogFilePath, true))
+                    catch (OperationCanceledException)
                     {
-                        writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                        throw;
+                    }
+                    catch (Exception ex)
+                    {
+                        failed++;
+                        using (StreamWriter writer = new StreamWriter(LogFilePath, true))
+                        {
+                            writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                        }
                     }
                 }
 
@@ -1342,7 +1356,8 @@ namespace TorveBex
 
         /// <summary>
         /// Copies the search results into a new store named like "Search Result_240131_142501.pst",
-        /// inside one "Search Result" folder. The first error stops the rest of the copy.
+        /// inside one "Search Result" folder. A message that fails is logged and counted, and the
+        /// rest are still copied.
         /// </summary>
         private async Task ExportSelectedMsgToPst(string NordeLixDir, ExportProgressViewModel viewModel, CancellationToken token)
         {
@@ -1359,17 +1374,17 @@ namespace TorveBex
             {
                 using var dstStream = new FileStream(exportFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
                 using var dstPST = PersonalStorage.Create(dstStream, FileFormatVersion.Unicode);
-                try
+                await Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    await Dispatcher.UIThread.InvokeAsync(() =>
-                    {
-                        viewModel.ProgressMaximum = 0;
-                        viewModel.ProgressValue = 0;
-                        viewModel.ProgressMaximum = viewModel.Messages.Count;
-                    }, DispatcherPriority.Background);
+                    viewModel.ProgressMaximum = 0;
+                    viewModel.ProgressValue = 0;
+                    viewModel.ProgressMaximum = viewModel.Messages.Count;
+                }, DispatcherPriority.Background);
 
-                    FolderInfo folderInfo = dstPST.RootFolder.AddSubFolder("Search Result");
-                    foreach (var msg in viewModel.Messages)
+                FolderInfo folderInfo = dstPST.RootFolder.AddSubFolder("Search Result");
+                foreach (var msg in viewModel.Messages)
+                {
+                    try
                     {
                         token.ThrowIfCancellationRequested();
                         folderInfo.AddMessage(msg);
@@ -1380,17 +1395,17 @@ namespace TorveBex
                             viewModel.ProgressValue++;
                         }, DispatcherPriority.Background);
                     }
-                }
-                catch (OperationCanceledException)
-                {
-                    token.ThrowIfCancellationRequested();
-                }
-                catch (Exception ex)
-                {
-                    failed++;
-                    using (StreamWriter writer = new StreamWriter(LogFilePath, true))
+                    catch (OperationCanceledException)
                     {
-                        writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                        token.ThrowIfCancellationRequested();
+                    }
+                    catch (Exception ex)
+                    {
+                        failed++;
+                        using (StreamWriter writer = new StreamWriter(LogFilePath, true))
+                        {
+                            writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                        }
                     }
                 }
                 using (StreamWriter writer = new StreamWriter(LogFilePath, true))
@@ -1412,20 +1427,20 @@ namespace TorveBex
             {
                 writer.WriteLine($"{DateTime.Now}:: [ Starting Export into:Search Result ...]");
             }
-            try
+            await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                await Dispatcher.UIThread.InvokeAsync(() =>
-                {
-                    viewModel.ProgressMaximum = 0;
-                    viewModel.ProgressValue = 0;
-                    viewModel.ProgressMaximum = viewModel.Messages.Count;
-                }, DispatcherPriority.Background);
+                viewModel.ProgressMaximum = 0;
+                viewModel.ProgressValue = 0;
+                viewModel.ProgressMaximum = viewModel.Messages.Count;
+            }, DispatcherPriority.Background);
 
-                using (var writer = new MboxrdStorageWriter(mboxFilePath, false))
+            using (var writer = new MboxrdStorageWriter(mboxFilePath, false))
+            {
+                await Task.Run(async () =>
                 {
-                    await Task.Run(async () =>
+                    foreach (var msg in viewModel.Messages)
                     {
-                        foreach (var msg in viewModel.Messages)
+                        try
                         {
                             token.ThrowIfCancellationRequested();
                             writer.WriteMessage(msg.ToMailMessage(new MailConversionOptions() { ConvertAsTnef = false }));
@@ -1436,20 +1451,20 @@ namespace TorveBex
                                 viewModel.ProgressValue++;
                             }, DispatcherPriority.Background);
                         }
-                    });
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                token.ThrowIfCancellationRequested();
-            }
-            catch (Exception ex)
-            {
-                failed++;
-                using (StreamWriter writer = new StreamWriter(LogFilePath, true))
-                {
-                    writer.WriteLine($"{DateTime.Now}::  Message: {ex.Message}");
-                }
+                        catch (OperationCanceledException)
+                        {
+                            token.ThrowIfCancellationRequested();
+                        }
+                        catch (Exception ex)
+                        {
+                            failed++;
+                            using (StreamWriter logWriter = new StreamWriter(LogFilePath, true))
+                            {
+                                logWriter.WriteLine($"{DateTime.Now}::  Message: {ex.Message}");
+                            }
+                        }
+                    }
+                });
             }
             using (StreamWriter writer = new StreamWriter(LogFilePath, true))
             {

@@ -14,8 +14,8 @@ namespace TorveBex.Helpers
     public static class PSTHelper
     {
         /// <summary>
-        /// Matching is by case-insensitive substring, so any folder whose name merely contains
-        /// "Files" is dropped along with its whole subtree.
+        /// Matching is by whole name, ignoring case and a " (This computer only)" suffix, so a
+        /// folder such as "Tax Files" stays while "Files" is dropped along with its whole subtree.
         /// </summary>
         private static readonly string[] ExcludedFolderNameParts = { "Conversation Action Settings", "Quick Step Settings",
             "RSS Feeds", "Social Activity Notifications", "Sync Issues", "Yammer Root", "Files", "Conversation History" };
@@ -111,7 +111,7 @@ namespace TorveBex.Helpers
 
         private static bool ShouldExcludeFolder(string folderName)
         {
-            return ExcludedFolderNameParts.Any(part => folderName.Contains(part, StringComparison.OrdinalIgnoreCase));
+            return ExcludedFolderNameParts.Any(part => folderName.Replace(" (This computer only)", "").Trim().Equals(part, StringComparison.OrdinalIgnoreCase));
         }
         public static Task<ObservableCollection<AppointmentInfo>> AdjustOverlappingAppointments(
             ObservableCollection<AppointmentInfo> Appointments)
@@ -331,7 +331,7 @@ namespace TorveBex.Helpers
             // 8. Inject a style block with default colors and transparent backgrounds
             html = Regex.Replace(
                 html,
-                @"(?i)<head[^>]*>",
+                @"(?i)<head\b[^>]*>",
                 m => $"{m.Value}<style>" +
                      $"html, body {{ background-color: {backgroundColor} !important; color: {foregroundColor} !important; border-color: {borderColor} !important; }}" +
                      $" body * {{ color: {foregroundColor} !important; border-color: {borderColor} !important; }}" +

@@ -75,8 +75,9 @@ namespace TorveBex.Helpers
             }
             else if (hasHtmlTag && !hasBodyTag)
             {
-                // Wrap body content if body is missing
-                return Regex.Replace(html, @"(<html[^>]*>\s*(?:<head>.*?</head>)?\s*)", "$1<body>") + "</body>";
+                // Wrap body content if body is missing; the body closes before the html tag does
+                html = Regex.Replace(html, @"(<html[^>]*>\s*(?:<head>.*?</head>)?\s*)", "$1<body>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                return Regex.IsMatch(html, @"</html\s*>", RegexOptions.IgnoreCase) ? Regex.Replace(html, @"</html\s*>", "</body>$0", RegexOptions.IgnoreCase) : html + "</body>";
             }
             return html;
         }
@@ -88,7 +89,7 @@ namespace TorveBex.Helpers
             // Group 2 captures the hex code.
             string pattern = isBackground
                 ? $@"(background(?:-color)?\s*:\s*)({oldColor})"
-                : $@"(color\s*:\s*)({oldColor})";
+                : $@"(?<![\w-])(color\s*:\s*)({oldColor})";
 
             return Regex.Replace(html, pattern, m =>
             {
@@ -111,9 +112,9 @@ namespace TorveBex.Helpers
                 }}
             </style>";
 
-            if (Regex.IsMatch(html, @"<head[^>]*>", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(html, @"<head\b[^>]*>", RegexOptions.IgnoreCase))
             {
-                return Regex.Replace(html, @"(<head[^>]*>)", $"$1{styleBlock}", RegexOptions.IgnoreCase);
+                return Regex.Replace(html, @"(<head\b[^>]*>)", $"$1{styleBlock}", RegexOptions.IgnoreCase);
             }
             else
             {
@@ -128,9 +129,9 @@ namespace TorveBex.Helpers
             return Regex.Replace(html, @"<a\s+([^>]*)>", m =>
             {
                 string attributes = m.Groups[1].Value;
-                // This is a plain substring test, so any attribute value containing "style" takes
-                // the rewrite branch.
-                if (!attributes.Contains("style"))
+                // Only a style attribute itself, in any case, takes the rewrite branch; "style" inside
+                // another attribute's value does not.
+                if (!Regex.IsMatch(attributes, @"(?:^|\s)style\s*=", RegexOptions.IgnoreCase))
                 {
                     attributes += " style=\"color: " + foregroundColor + " !important;\"";
                 }
@@ -144,7 +145,7 @@ namespace TorveBex.Helpers
                         // The closing quote is removed and the color appended before a new closing
                         // quote, so "a:b" becomes "a:b; color: X !important;".
                         return styleContent.Substring(0, styleContent.Length - 1) + $"; color: {foregroundColor} !important;\"";
-                    });
+                    }, RegexOptions.IgnoreCase);
                 }
                 return "<a " + attributes + ">";
             }, RegexOptions.IgnoreCase);

@@ -154,7 +154,7 @@ namespace TorveBex.ViewModels
             // Refresh colors for all messages on UI thread
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
-                foreach (var message in Messages)
+                foreach (var message in FilteredMessages.OfType<MessageInfo>())
                 {
                     message.RandomColor = ColorMapper.GetColorForEmail(message.SenderEmail);
                 }
@@ -217,7 +217,7 @@ namespace TorveBex.ViewModels
             IsUnreadChecked = false;
             IsHasAttachmentsChecked = false;
 
-            await LoadMoreCommand();
+            await FilterMessages();
         }
 
         [RelayCommand]

@@ -253,7 +253,10 @@ namespace TorveBex.Views
                     }
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                await MessageBox.ShowAsync(HostWindow, ex.Message, "Error", false, "OK");
+            }
         }
 
         private void SearchBorder_PointerPressed(object? sender, PointerPressedEventArgs e)
@@ -283,7 +286,10 @@ namespace TorveBex.Views
                 await FileHelper.SaveAndOpenAttachment(message);
 
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                await MessageBox.ShowAsync(HostWindow, ex.Message, "Error", false, "OK");
+            }
         }
         private async void SaveAttachment_Click(object sender, RoutedEventArgs e)
         {
@@ -329,7 +335,10 @@ namespace TorveBex.Views
                     attachment.Save(stream);
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                await MessageBox.ShowAsync(HostWindow, ex.Message, "Error", false, "OK");
+            }
         }
 
         private async void SaveMessage_Click(object sender, RoutedEventArgs e)
@@ -395,10 +404,9 @@ namespace TorveBex.Views
                         // other formats save the MAPI message directly.
                         var msg = message.ToMailMessage(new MailConversionOptions());
                         await using var stream = await result.OpenWriteAsync();
-                        // The format is picked from the extension the user typed or chose. The
-                        // compare is case-sensitive, so "PDF" or an unknown extension falls
-                        // through to EML.
-                        var extension1 = Path.GetExtension(result.Name).TrimStart('.');
+                        // The format is picked from the extension the user typed or chose, in any
+                        // case, so "PDF" is a PDF; an unknown extension falls through to EML.
+                        var extension1 = Path.GetExtension(result.Name).TrimStart('.').ToLowerInvariant();
                         switch (extension1)
                         {
                             case "pdf":
@@ -474,7 +482,10 @@ namespace TorveBex.Views
                     }
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => MessageBox.ShowAsync(HostWindow, ex.Message, "Error", false, "OK"));
+            }
         }
 
         private async void PrintMessage_Click(object sender, RoutedEventArgs e)
@@ -548,6 +559,7 @@ namespace TorveBex.Views
                                 }
                                 catch (Exception ex)
                                 {
+                                    mainViewModel.PstFilePaths.Remove(pstFilePath);
                                     await MessageBox.ShowAsync(mainWindow, "Failed to load OST file: " + ex.Message, "Error", false, "OK");
                                     return;
                                 }                                    

@@ -14,11 +14,9 @@ namespace TorveBex.Views
         private TaskCompletionSource<MessageBoxResult>? tcs;
         public MessageBoxResult Result { get; set; }
 
-        /// <summary>
-        /// Left empty on purpose, so the base end-of-initialization does not run for this window.
-        /// </summary>
         public override void EndInit()
         {
+            base.EndInit();
         }
 
         public MessageBox()
@@ -71,9 +69,9 @@ namespace TorveBex.Views
             try
             {
                 await msgBox.ShowDialog(owner);
-                // The dialog is closed only after a result is set, so tcs has completed by the
-                // time ShowDialog returns. Closing the dialog any other way leaves this await
-                // pending forever.
+                // Ok and Cancel set a result before closing; a dialog closed any other way, such
+                // as by the window's close control, answers None.
+                tcs.TrySetResult(MessageBoxResult.None);
                 return await Task.Run(() => tcs.Task);
             }
             finally
