@@ -16,9 +16,13 @@ namespace TorveBex.Tests
 {
     public class ExportTests
     {
-        private static async Task<(ExportWindowViewModel Choices, string Folder)> ChooseAsync(ExportOptions option)
+        private static async Task<(ExportWindowViewModel Choices, string Folder)> ChooseAsync(ExportOptions option, Action<FolderInfo>? change = null)
         {
             string path = TestSupport.CopySample(out string folder);
+            if (change != null)
+            {
+                TestSupport.ChangeStore(path, change);
+            }
             var choices = new ExportWindowViewModel(new ObservableCollection<string> { path }) { SelectedOption = option, DestinationPath = folder };
             await choices.Loading;
             return (choices, Path.Combine(folder, "NordeLix"));
@@ -121,6 +125,24 @@ namespace TorveBex.Tests
         }
 
         [AvaloniaFact]
+        public async Task SeparateMboxReachesACheckedFolderBelowUncheckedOnes()
+        {
+            var (choices, output) = await ChooseAsync(ExportOptions.SeparateMBOX, root =>
+            {
+                var projects = root.GetSubFolders()[0].GetSubFolders().Single();
+                projects.AddSubFolder("Archive").AddMessage(projects.EnumerateMapiMessages().First());
+            });
+            choices.Nodes[0].IsChecked = false;
+            choices.Nodes[0].Nodes[0].Nodes.Single().Nodes.Single().IsChecked = true;
+
+            await TestSupport.RunExportAsync(choices.BuildProgressViewModel());
+
+            string files = Path.Combine(output, "sample (MBOX)");
+            Assert.Equal(new[] { "Archive.mbox" }, Directory.GetFiles(files, "*.mbox", SearchOption.AllDirectories).Select(Path.GetFileName));
+            Assert.Equal(1, FromLines(Path.Combine(files, "Inbox.sbd", "Projects.sbd", "Archive.mbox")));
+        }
+
+        [AvaloniaFact]
         public async Task AbortCancelsTheExport()
         {
             var (choices, output) = await ChooseAsync(ExportOptions.EML);
@@ -132,6 +154,19 @@ namespace TorveBex.Tests
             Assert.True(progress.IsCancelled);
             Assert.Contains("Cancelled By User", File.ReadAllText(Directory.GetFiles(output, "*.log").Single()));
             Assert.True(Count(Path.Combine(output, "sample (EML)", "Inbox"), "*.eml") < 20);
+        }
+
+        [AvaloniaFact]
+        public async Task AnExportThatFailsIsLoggedAndClosesItsWindow()
+        {
+            var (choices, output) = await ChooseAsync(ExportOptions.EML);
+            // The store can no longer be read when the export opens it.
+            await File.WriteAllTextAsync(choices.Nodes[0].File, "{ not a store");
+
+            var window = await TestSupport.RunExportAsync(choices.BuildProgressViewModel());
+
+            Assert.NotEqual(DialogResult.Ok, window.Result);
+            Assert.Contains("Error", File.ReadAllText(Directory.GetFiles(output, "*.log").Single()));
         }
     }
 }

@@ -88,6 +88,12 @@ namespace TorveBex.Tests
             await viewModel.ClearFiltersCommand(null!);
             Assert.False(viewModel.IsHasAttachmentsChecked);
             Assert.Equal(20, Listed(viewModel).Length);
+
+            // Clearing a quick filter alone also lists the folder again from its first message.
+            viewModel.IsHasAttachmentsChecked = true;
+            await viewModel.FilterMessages();
+            await viewModel.ClearFiltersCommand(null!);
+            Assert.Equal(20, Listed(viewModel).Length);
         }
 
         [AvaloniaFact]
@@ -112,6 +118,10 @@ namespace TorveBex.Tests
             }
             var light = await File.ReadAllTextAsync(((Uri)converter.Convert(message, typeof(Uri), null, null!)!).LocalPath);
             Assert.Equal(message.HtmlBody, light);
+
+            // A dark background colour is left alone; only the text colour of that shade changes.
+            string themed = ThemeHelper.ConvertToDarkTheme("<p style=\"background-color: #333333; color: #333333\">Hi</p>", "#1F1F1F", "#E6E6E6");
+            Assert.Contains("background-color: #333333; color: #E6E6E6", themed);
         }
 
         [AvaloniaFact]

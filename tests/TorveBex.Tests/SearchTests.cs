@@ -62,5 +62,21 @@ namespace TorveBex.Tests
             await TestSupport.RunExportAsync(search.BuildProgressViewModel());
             Assert.Equal(6, File.ReadAllLines(Directory.GetFiles(output, "Search Result_*.mbox").Single()).Count(l => l.StartsWith("From ")));
         }
+
+        [AvaloniaFact]
+        public async Task ASearchResultThatFailsToSaveDoesNotStopTheOthers()
+        {
+            var (search, output) = await OpenAsync();
+            search.SearchText = "maria";
+            await search.SearchAsync();
+            search.SelectedFormat = "EML";
+            // A folder already holds the first message's file name, so that one cannot be written.
+            Directory.CreateDirectory(Path.Combine(output, "Search Result", search.Results[0].Subject + ".eml"));
+
+            await TestSupport.RunExportAsync(search.BuildProgressViewModel());
+
+            Assert.Equal(6, Directory.GetFiles(Path.Combine(output, "Search Result"), "*.eml").Length);
+            Assert.Contains("Exported Successfuly = 6, Failed = 1", File.ReadAllText(Directory.GetFiles(output, "*.log").Single()));
+        }
     }
 }

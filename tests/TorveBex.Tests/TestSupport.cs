@@ -33,6 +33,16 @@ namespace TorveBex.Tests
         }
 
         /// <summary>
+        /// Changes a copy of the sample store in place, starting from its root folder.
+        /// </summary>
+        public static void ChangeStore(string path, Action<Aspose.Email.Storage.Pst.FolderInfo> change)
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite);
+            using var pst = Aspose.Email.Storage.Pst.PersonalStorage.FromStream(stream);
+            change(pst.RootFolder);
+        }
+
+        /// <summary>
         /// Waits for a message box over the owner, presses its first button (OK) and returns what
         /// it said.
         /// </summary>
