@@ -1129,7 +1129,7 @@ namespace TorveBex
 
 
         /// <summary>
-        /// Exports the search-result messages in viewModel.Messages, not the tree. Unlike
+        /// Exports the search-result messages in viewModel.Messages, not the tree. As in
         /// ExportDataAsync, other exceptions are logged here as well, so the window always closes.
         /// </summary>
         private async Task ExportSelectedDataAsync(ExportProgressViewModel viewModel)
