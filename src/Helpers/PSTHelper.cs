@@ -14,8 +14,8 @@ namespace TorveBex.Helpers
     public static class PSTHelper
     {
         /// <summary>
-        /// Matching is by whole name, ignoring case and a " (This computer only)" suffix, so a
-        /// folder such as "Tax Files" stays while "Files" is dropped along with its whole subtree.
+        /// Matching is by whole name, ignoring case, so a folder such as "Tax Files" stays while
+        /// "Files" is dropped along with its whole subtree.
         /// </summary>
         private static readonly string[] ExcludedFolderNameParts = { "Conversation Action Settings", "Quick Step Settings",
             "RSS Feeds", "Social Activity Notifications", "Sync Issues", "Yammer Root", "Files", "Conversation History" };
@@ -48,12 +48,12 @@ namespace TorveBex.Helpers
 
         public static async Task<TreeNode> CreateDirectoryNodeAsync(FolderInfo folderInfo, string pstFilePath)
         {
-            if (ShouldExcludeFolder(folderInfo.DisplayName))
+            // The " (This computer only)" suffix is removed before the exclusion check and the
+            // icon lookup, so local-only copies of standard folders are treated like the folders.
+            string cleanedName = folderInfo.DisplayName.Replace(" (This computer only)", "").Trim();
+            if (ShouldExcludeFolder(cleanedName))
                 return null;
 
-            // The " (This computer only)" suffix is removed before the icon lookup so that
-            // local-only copies of standard folders still get their usual icons.
-            string cleanedName = folderInfo.DisplayName.Replace(" (This computer only)", "").Trim();
             TreeNode directoryNode = new TreeNode();
             // Any failure while building a folder returns the node as built so far, or a blank
             // node if construction failed, so one bad folder does not abort the tree.
@@ -111,7 +111,7 @@ namespace TorveBex.Helpers
 
         private static bool ShouldExcludeFolder(string folderName)
         {
-            return ExcludedFolderNameParts.Any(part => folderName.Replace(" (This computer only)", "").Trim().Equals(part, StringComparison.OrdinalIgnoreCase));
+            return ExcludedFolderNameParts.Any(part => folderName.Equals(part, StringComparison.OrdinalIgnoreCase));
         }
         public static Task<ObservableCollection<AppointmentInfo>> AdjustOverlappingAppointments(
             ObservableCollection<AppointmentInfo> Appointments)
