@@ -191,8 +191,8 @@ namespace TorveBex
                 // "eml" gives "Archive (EML)". The variable holds a directory, not a .pst path.
                 string PstFilePath = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)} ({viewModel.ExportFormat.ToUpper()})");
                 Directory.CreateDirectory(PstFilePath);
-                using (var srcStram = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (var pst = PersonalStorage.FromStream(srcStram))
+                using (var srcStream = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var pst = PersonalStorage.FromStream(srcStream))
                 {
                     foreach (var subNode in node.Nodes)
                     {
@@ -402,8 +402,8 @@ namespace TorveBex
 
                 string PstFilePath = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)}");
                 Directory.CreateDirectory(PstFilePath);
-                using (var srcStram = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (var pst = PersonalStorage.FromStream(srcStram))
+                using (var srcStream = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var pst = PersonalStorage.FromStream(srcStream))
                 {
                     foreach (var subNode in node.Nodes)
                     {
@@ -539,8 +539,8 @@ namespace TorveBex
 
                 string PstFilePath = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)}");
                 Directory.CreateDirectory(PstFilePath);
-                using (var srcStram = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (var pst = PersonalStorage.FromStream(srcStram))
+                using (var srcStream = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var pst = PersonalStorage.FromStream(srcStream))
                 {
                     if (token.IsCancellationRequested) { token.ThrowIfCancellationRequested(); }
 
@@ -729,10 +729,10 @@ namespace TorveBex
                     // The lookup compares against the untrimmed source name, while the folder is
                     // created with " (This computer only)" removed, so a second pass over such a
                     // folder adds another subfolder instead of reusing the first.
-                    FolderInfo exitingFolder = dstFolder.EnumerateFolders().FirstOrDefault(f => f.DisplayName == srcFolder.DisplayName);
-                    if (exitingFolder == null)
+                    FolderInfo existingFolder = dstFolder.EnumerateFolders().FirstOrDefault(f => f.DisplayName == srcFolder.DisplayName);
+                    if (existingFolder == null)
                     {
-                        exitingFolder = dstFolder.AddSubFolder(srcFolder.DisplayName.Replace(" (This computer only)", ""), srcFolder.ContainerClass);
+                        existingFolder = dstFolder.AddSubFolder(srcFolder.DisplayName.Replace(" (This computer only)", ""), srcFolder.ContainerClass);
                     }
 
                     if (node.IsChecked)
@@ -752,7 +752,7 @@ namespace TorveBex
                             {
                                 if (token.IsCancellationRequested) { token.ThrowIfCancellationRequested(); }
 
-                                bool isVaild = true;
+                                bool isValid = true;
                                 if (viewModel.IsDateFilterChecked)
                                 {
                                     if (viewModel.StartDate != null)
@@ -763,18 +763,18 @@ namespace TorveBex
                                             // full DateTime values and not against .Date, so an
                                             // EndDate that carries a time of day cuts off the rest
                                             // of that day.
-                                            isVaild = message.DeliveryTime.Date >= viewModel.StartDate.Value &&
+                                            isValid = message.DeliveryTime.Date >= viewModel.StartDate.Value &&
                                                    message.DeliveryTime.Date <= viewModel.EndDate.Value;
                                         }
                                     }
                                 }
-                                if (isVaild)
+                                if (isValid)
                                 {
                                     await Dispatcher.UIThread.InvokeAsync(() =>
                                     {
                                         viewModel.CurrentFolderName = srcFolder.DisplayName + "/" + message.Subject;
                                     }, DispatcherPriority.Background);
-                                    exitingFolder.AddMessage(message);
+                                    existingFolder.AddMessage(message);
                                     msgCount++;
                                     await Dispatcher.UIThread.InvokeAsync(() =>
                                     {
@@ -812,7 +812,7 @@ namespace TorveBex
 
                     foreach (var subNode in node.Nodes)
                     {
-                        await ExportMessagesFromFolder(subNode, exitingFolder, srcPST, viewModel, token);
+                        await ExportMessagesFromFolder(subNode, existingFolder, srcPST, viewModel, token);
 
                     }
 
@@ -933,12 +933,12 @@ namespace TorveBex
                                 // When the date filter is on but a date is missing, every message
                                 // is skipped; the per-file exporter instead exports everything in
                                 // that case.
-                                bool isVaild = !viewModel.IsDateFilterChecked ||
+                                bool isValid = !viewModel.IsDateFilterChecked ||
                                                (viewModel.StartDate != null &&
                                                 viewModel.EndDate != null &&
                                                 msg.DeliveryTime.Date >= viewModel.StartDate.Value.Date &&
                                                 msg.DeliveryTime.Date <= viewModel.EndDate.Value.Date);
-                                if (isVaild)
+                                if (isValid)
                                 {
                                     await Dispatcher.UIThread.InvokeAsync(() =>
                                     {
@@ -1025,12 +1025,12 @@ namespace TorveBex
                         if (App.IsDemo && msgCount >= 20) break;
                         try
                         {
-                            bool isVaild = !viewModel.IsDateFilterChecked ||
+                            bool isValid = !viewModel.IsDateFilterChecked ||
                                            (viewModel.StartDate != null &&
                                             viewModel.EndDate != null &&
                                             msg.DeliveryTime.Date >= viewModel.StartDate.Value.Date &&
                                             msg.DeliveryTime.Date <= viewModel.EndDate.Value.Date);
-                            if (isVaild)
+                            if (isValid)
                             {
                                 await Dispatcher.UIThread.InvokeAsync(() =>
                                 {
