@@ -188,9 +188,9 @@ namespace TorveBex
                 viewModel.ExportCompleted = "Exporting file: " + Path.GetFileName(node.File);
 
                 // The name comes from the export format, for example Archive.pst with ExportFormat
-                // "eml" gives "Archive (EML)". The variable holds a directory, not a .pst path.
-                string PstFilePath = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)} ({viewModel.ExportFormat.ToUpper()})");
-                Directory.CreateDirectory(PstFilePath);
+                // "eml" gives "Archive (EML)".
+                string exportDir = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)} ({viewModel.ExportFormat.ToUpper()})");
+                Directory.CreateDirectory(exportDir);
                 using (var srcStream = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read))
                 using (var pst = PersonalStorage.FromStream(srcStream))
                 {
@@ -204,7 +204,7 @@ namespace TorveBex
                         // ExportEmailsFromFolder then repeats the check against each child.
                         if (IsNodeChecked(node))
                         {
-                            await ExportEmailsFromFolder(subNode, pst, PstFilePath, subNode.File, viewModel, token);
+                            await ExportEmailsFromFolder(subNode, pst, exportDir, subNode.File, viewModel, token);
                         }
                     }
                 }
@@ -212,12 +212,12 @@ namespace TorveBex
         }
 
         /// <summary>
-        /// The parameter named filePath is the output directory and PstFilePath is used only in
-        /// error log lines. Calendar and contact folders go to their own writers. Any other folder
-        /// exports its messages and then recurses into its checked children.
+        /// Writes into exportDir; PstFilePath, the source file, is used only in error log lines.
+        /// Calendar and contact folders go to their own writers. Any other folder exports its
+        /// messages and then recurses into its checked children.
         /// </summary>
         private async Task ExportEmailsFromFolder(TreeNode node,
-            PersonalStorage pst, string filePath, string PstFilePath, ExportProgressViewModel viewModel, CancellationToken token)
+            PersonalStorage pst, string exportDir, string PstFilePath, ExportProgressViewModel viewModel, CancellationToken token)
         {
             // A folder is entered when it or any descendant is checked, so unchecked parents still
             // get walked to reach checked children.
@@ -242,7 +242,7 @@ namespace TorveBex
                     {
                         foreach (TreeNode childNode in node.Nodes.Where(IsNodeChecked))
                         {
-                            await ExportEmailsFromFolder(childNode, pst, Path.Combine(filePath, SanitizeFolderName(node.Name, 100)), PstFilePath, viewModel, token);
+                            await ExportEmailsFromFolder(childNode, pst, Path.Combine(exportDir, SanitizeFolderName(node.Name, 100)), PstFilePath, viewModel, token);
                         }
                         return;
                     }
@@ -255,19 +255,19 @@ namespace TorveBex
                     // FolderType.
                     if (node.Name == "Calendar" || node.Name == "Calendar (This computer only)" || node.FolderType == "Calendar")
                     {
-                        await ExportCalendar(folder, filePath, viewModel, token);
+                        await ExportCalendar(folder, exportDir, viewModel, token);
                     }
                     else if (node.Name == "Birthdays")
                     {
-                        await ExportCalendar(folder, filePath, viewModel, token);
+                        await ExportCalendar(folder, exportDir, viewModel, token);
                     }
                     else if (node.Name.Contains("Holidays"))
                     {
-                        await ExportCalendar(folder, filePath, viewModel, token);
+                        await ExportCalendar(folder, exportDir, viewModel, token);
                     }
                     else if (node.Name.Contains("Contacts") || node.FolderType == "Contacts")
                     {
-                        await ExportContacts(folder, filePath, viewModel, token);
+                        await ExportContacts(folder, exportDir, viewModel, token);
                     }
                     else
                     {
@@ -280,7 +280,7 @@ namespace TorveBex
                         }, DispatcherPriority.Background);
 
 
-                        string folderPath = Path.Combine(filePath, SanitizeFolderName(node.Name, 100));
+                        string folderPath = Path.Combine(exportDir, SanitizeFolderName(node.Name, 100));
                         Directory.CreateDirectory(folderPath);
 
                         int count = 0, failed = 0;
@@ -355,7 +355,7 @@ namespace TorveBex
                         // subfolders sit side by side.
                         if (node.Nodes.Count > 0 && IsNodeChecked(node))
                         {
-                            string subFolder = Path.Combine(filePath, SanitizeFolderName(node.Name, 100));
+                            string subFolder = Path.Combine(exportDir, SanitizeFolderName(node.Name, 100));
                             Directory.CreateDirectory(subFolder);
 
                             foreach (TreeNode childNode in node.Nodes)
@@ -400,8 +400,8 @@ namespace TorveBex
                 }
                 viewModel.ExportCompleted = "Exporting file: " + Path.GetFileName(node.File);
 
-                string PstFilePath = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)}");
-                Directory.CreateDirectory(PstFilePath);
+                string exportDir = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)}");
+                Directory.CreateDirectory(exportDir);
                 using (var srcStream = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read))
                 using (var pst = PersonalStorage.FromStream(srcStream))
                 {
@@ -420,7 +420,7 @@ namespace TorveBex
                                     if (viewModel.ExportFormat == "ics" && subNode.IsChecked)
                                     {
                                         if (token.IsCancellationRequested) { token.ThrowIfCancellationRequested(); }
-                                        await ExportCalendar(folder, PstFilePath, viewModel, token);
+                                        await ExportCalendar(folder, exportDir, viewModel, token);
                                     }
                                 }
                             }
@@ -537,8 +537,8 @@ namespace TorveBex
                 }
                 viewModel.ExportCompleted = "Exporting file: " + Path.GetFileName(node.File);
 
-                string PstFilePath = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)}");
-                Directory.CreateDirectory(PstFilePath);
+                string exportDir = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)}");
+                Directory.CreateDirectory(exportDir);
                 using (var srcStream = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read))
                 using (var pst = PersonalStorage.FromStream(srcStream))
                 {
@@ -557,7 +557,7 @@ namespace TorveBex
                                     if (viewModel.ExportFormat == "vcf" && subNode.IsChecked)
                                     {
                                         if (token.IsCancellationRequested) { token.ThrowIfCancellationRequested(); }
-                                        await ExportContacts(folder, PstFilePath, viewModel, token);
+                                        await ExportContacts(folder, exportDir, viewModel, token);
                                     }
                                 }
                             }
