@@ -161,7 +161,7 @@ namespace TorveBex
                 {
                     using (StreamWriter writer = new StreamWriter(LogFilePath, true))
                     {
-                        writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                        writer.WriteLine($"{DateTime.Now}:: File : , Error : {ex.Message}");
                     }
                 }
             }
@@ -1177,7 +1177,7 @@ namespace TorveBex
                 {
                     using (StreamWriter writer = new StreamWriter(LogFilePath, true))
                     {
-                        writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                        writer.WriteLine($"{DateTime.Now}:: File : , Error : {ex.Message}");
                     }
                 }
             }
@@ -1232,7 +1232,7 @@ namespace TorveBex
                         failed++;
                         using (StreamWriter writer = new StreamWriter(LogFilePath, true))
                         {
-                            writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                            writer.WriteLine($"{DateTime.Now}:: File : , Error : {ex.Message}");
                         }
                     }
                 }
@@ -1404,13 +1404,13 @@ namespace TorveBex
                         failed++;
                         using (StreamWriter writer = new StreamWriter(LogFilePath, true))
                         {
-                            writer.WriteLine($"{DateTime.Now}:: File : {""}, Error : {ex.Message}");
+                            writer.WriteLine($"{DateTime.Now}:: File : , Error : {ex.Message}");
                         }
                     }
                 }
                 using (StreamWriter writer = new StreamWriter(LogFilePath, true))
                 {
-                    writer.WriteLine($"{DateTime.Now}:: Folder : {"Search Result"}, Items: Exported Successfuly = {msgCount}, Failed = {failed}");
+                    writer.WriteLine($"{DateTime.Now}:: Folder : Search Result, Items: Exported Successfuly = {msgCount}, Failed = {failed}");
                 }
             });
         }
