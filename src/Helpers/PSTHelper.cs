@@ -17,7 +17,7 @@ namespace TorveBex.Helpers
         /// Matching is by whole name, ignoring case, so a folder such as "Tax Files" stays while
         /// "Files" is dropped along with its whole subtree.
         /// </summary>
-        private static readonly string[] ExcludedFolderNameParts = { "Conversation Action Settings", "Quick Step Settings",
+        private static readonly string[] ExcludedFolderNames = { "Conversation Action Settings", "Quick Step Settings",
             "RSS Feeds", "Social Activity Notifications", "Sync Issues", "Yammer Root", "Files", "Conversation History" };
 
         public static async Task<TreeNode> PopulateTreeAsync(string PSTFilePath, IEnumerable<FolderInfo> folders)
@@ -111,7 +111,7 @@ namespace TorveBex.Helpers
 
         private static bool ShouldExcludeFolder(string folderName)
         {
-            return ExcludedFolderNameParts.Any(part => folderName.Equals(part, StringComparison.OrdinalIgnoreCase));
+            return ExcludedFolderNames.Any(name => folderName.Equals(name, StringComparison.OrdinalIgnoreCase));
         }
         public static Task<ObservableCollection<AppointmentInfo>> AdjustOverlappingAppointments(
             ObservableCollection<AppointmentInfo> Appointments)
@@ -361,7 +361,7 @@ namespace TorveBex.Helpers
             html = Regex.Replace(html, @"(?i)(<td[^>]*)>", "$1 " + forcedStyle + ">", RegexOptions.Compiled);
             html = Regex.Replace(html, @"(?i)(<tr[^>]*)>", "$1 " + forcedStyle + ">", RegexOptions.Compiled);
 
-            html = Regex.Replace(html, @"(?i)(<h[1-6][^>]*)>", "$1 style=\"color:"+ $"{foregroundColor}" +"!important;border-color:"+ $"{borderColor}" +"!important;\">", RegexOptions.Compiled);
+            html = Regex.Replace(html, @"(?i)(<h[1-6][^>]*)>", $"$1 style=\"color:{foregroundColor}!important;border-color:{borderColor}!important;\">", RegexOptions.Compiled);
             return html;
         }
         public static async Task<IEnumerable<MapiAttachment>> FetchAttachmentsAsync(string PSTFilePath, string entryId)
@@ -388,15 +388,11 @@ namespace TorveBex.Helpers
 
         public static async Task<MapiMessage> FetchMessageAsync(string PSTFilePath, string entryId)
         {
-            MapiMessage mapiMessage = null;
-
             using var stream = new FileStream(PSTFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
             using var pst = await Task.Run(() => PersonalStorage.FromStream(stream));
             // The storage object is disposed when this method returns, so the caller receives a
             // message that no longer depends on the open file.
-            mapiMessage = pst.ExtractMessage(entryId);
-
-            return mapiMessage;
+            return pst.ExtractMessage(entryId);
         }
     }
 }
