@@ -32,7 +32,7 @@ namespace TorveBex.Views
             // Runs once the control is in the visual tree, because TopLevel.GetTopLevel returns
             // null before that and the main window's demo flag and view model would be
             // unreachable.
-            Loaded += async (sender, RoutedEventArgseventArgs) =>
+            Loaded += async (sender, e) =>
             {
                 MainWindow mainWindow = TopLevel.GetTopLevel(this) as MainWindow;
                 if (mainWindow != null)
@@ -97,11 +97,11 @@ namespace TorveBex.Views
                 var result = await storageProvider.OpenFilePickerAsync(filePickerOptions);
                 if (result.Count > 0)
                 {
-                    foreach (var result1 in result)
+                    foreach (var file in result)
                     {
                         // Path.AbsolutePath is percent-encoded, so a name with spaces arrives as
                         // "%20"; unescaping turns it back into a path that File.Exists can find.
-                        var filePath = Uri.UnescapeDataString(result1.Path.AbsolutePath);
+                        var filePath = Uri.UnescapeDataString(file.Path.AbsolutePath);
                         await OpenFile(filePath);
                     }
                 }
@@ -124,8 +124,8 @@ namespace TorveBex.Views
                         await MessageBox.ShowAsync(mainWindow, "Please click on open button to select the folder!", "Message", false, "OK");
                         return;
                     }
-                    var viewModelPtV = new ExportWindowViewModel(mainViewModel.PstFilePaths);
-                    var dialog = new ExportWindow{DataContext = viewModelPtV};
+                    var exportViewModel = new ExportWindowViewModel(mainViewModel.PstFilePaths);
+                    var dialog = new ExportWindow{DataContext = exportViewModel};
                    await dialog.ShowDialog(mainWindow);
                 }
             }
@@ -233,13 +233,13 @@ namespace TorveBex.Views
                     // Attachments are cleared first so that the list is left empty when a header
                     // or nothing is selected.
                     viewModel.Attachments.Clear();
-                    var selectedContainer = ListView.SelectedItem as MessageInfo;
-                    if (selectedContainer != null)
+                    var selectedMessage = ListView.SelectedItem as MessageInfo;
+                    if (selectedMessage != null)
                     {
-                        viewModel.SelectedMessage = selectedContainer;
-                        if (selectedContainer.HasAttachment)
+                        viewModel.SelectedMessage = selectedMessage;
+                        if (selectedMessage.HasAttachment)
                         {
-                            foreach (var attachment in await PSTHelper.FetchAttachmentsAsync(viewModel.SelectedNode?.File, selectedContainer.EntryId))
+                            foreach (var attachment in await PSTHelper.FetchAttachmentsAsync(viewModel.SelectedNode?.File, selectedMessage.EntryId))
                             {
                                 // Only true file attachments are listed. Inline parts and parts
                                 // with a content id are treated as embedded body resources and
@@ -406,8 +406,8 @@ namespace TorveBex.Views
                         await using var stream = await result.OpenWriteAsync();
                         // The format is picked from the extension the user typed or chose, in any
                         // case, so "PDF" is a PDF; an unknown extension falls through to EML.
-                        var extension1 = Path.GetExtension(result.Name).TrimStart('.').ToLowerInvariant();
-                        switch (extension1)
+                        var format = Path.GetExtension(result.Name).TrimStart('.').ToLowerInvariant();
+                        switch (format)
                         {
                             case "pdf":
                                 // The PDF is rendered to a temp file with a random name and then
