@@ -55,7 +55,7 @@ namespace TorveBex
         /// </summary>
         private async void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            var res = await MessageBox.ShowAsync(HostWindow!, "Are you sure you want to abort the migration?", "Message", isCan: true, okText: "Yes");
+            var res = await MessageBox.ShowAsync(HostWindow!, "Are you sure you want to abort the migration?", "Message", showCancel: true, okText: "Yes");
             if (res == TorveBex.Views.MessageBox.MessageBoxResult.Ok)
             {
                 cts.Cancel();

@@ -29,7 +29,7 @@ namespace TorveBex.Views
         /// Shows a modal dialog over owner and makes the owner's view model unselectable while the
         /// dialog is up; the finally block restores this even when the dialog throws.
         /// </summary>
-        public static async Task<MessageBoxResult> ShowAsync(Window owner, string text, string title, bool isCan = false, string okText = "", Bitmap? icon = null, Button? btn = null)
+        public static async Task<MessageBoxResult> ShowAsync(Window owner, string text, string title, bool showCancel = false, string okText = "", Bitmap? icon = null, Button? btn = null)
         {
             if (owner.DataContext is BaseViewModel viewModel)
             {
@@ -58,7 +58,7 @@ namespace TorveBex.Views
                 msgBox.IconImage.IsVisible = false;
             }
 
-            if (!isCan)
+            if (!showCancel)
             {
                 msgBox.CancelBtn.IsVisible = false;
             }
@@ -76,9 +76,9 @@ namespace TorveBex.Views
             }
             finally
             {
-                if (owner.DataContext is BaseViewModel viewModel1)
+                if (owner.DataContext is BaseViewModel ownerViewModel)
                 {
-                    viewModel1.IsSelectable = true;
+                    ownerViewModel.IsSelectable = true;
                 }
             }
         }
