@@ -1496,13 +1496,12 @@ namespace TorveBex
             if (string.IsNullOrWhiteSpace(subject))
                 return "(no subject)";
 
-            var sanitized = new string(
+            return new string(
                 subject
                     .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)
                     .Take(maxLength)
                     .ToArray()
             );
-            return sanitized;
         }
 
         /// <summary>
@@ -1513,13 +1512,12 @@ namespace TorveBex
         {
             var name = folderName.Replace(" (This computer only)", "").Trim();
 
-            var sanitized = new string(
+            return new string(
                 name
                     .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? ' ' : c)
                     .Take(maxLength)
                     .ToArray()
             );
-            return sanitized;
         }
         /// <summary>
         /// A substring match that ignores case, so a mail folder such as "Project Notes" or
